@@ -109,13 +109,13 @@ internal static class Launcher
     {
         if (arguments.Length != 3 || !Path.IsPathRooted(arguments[1]) || !Path.IsPathRooted(arguments[2])
             || Path.GetFileName(arguments[1]) != "update-runner.ps1" || Path.GetFileName(arguments[2]) != "plan.json") return 1;
-        var power = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe");
-        var command = new StringBuilder(Quote(power) + " -NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Quote(arguments[1]) + " -Plan " + Quote(arguments[2]));
+        var powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe");
+        var command = new StringBuilder(Quote(powerShell) + " -NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + Quote(arguments[1]) + " -Plan " + Quote(arguments[2]));
         // Flags 0x1 is STARTF_USESHOWWINDOW, so ShowWindow 0 (SW_HIDE) hides the PowerShell
         // window.
         var info = new StartupInfo { Size = Marshal.SizeOf(typeof(StartupInfo)), Flags = 0x1, ShowWindow = 0 };
         // 0x10 is CREATE_NEW_CONSOLE; the script runs from its own folder.
-        if (!CreateProcess(power, command, IntPtr.Zero, IntPtr.Zero, false, 0x10 | 0x200, IntPtr.Zero, Path.GetDirectoryName(arguments[1])!, ref info, out ProcessInfo process)) return 1;
+        if (!CreateProcess(powerShell, command, IntPtr.Zero, IntPtr.Zero, false, 0x10 | 0x200, IntPtr.Zero, Path.GetDirectoryName(arguments[1])!, ref info, out ProcessInfo process)) return 1;
         CloseHandle(process.Thread);
         CloseHandle(process.Process);
         return 0;
